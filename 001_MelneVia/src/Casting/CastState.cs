@@ -1,0 +1,6 @@
+namespace MelneVia.Casting;
+
+/// <summary>
+/// The state of casting.
+/// </summary>
+public enum CastState { Off, Starting, Casting, Failed, Unsupported, NotInstalled }
