@@ -964,9 +964,9 @@ public partial class MainWindow : Window
 
         CastStatus.Text = state switch
         {
-            CastState.Off => "Adds “MelneVia” to the camera list in Zoom, Teams and Meet.",
+            CastState.Off => "Adds “GaldaNex” to the camera list in Zoom, Teams and Meet.",
             CastState.Starting => "Adding the camera…",
-            CastState.Casting => "Now pick “MelneVia” as your camera in your call app.",
+            CastState.Casting => "Now pick “GaldaNex” as your camera in your call app.",
             _ => _model.CastMessage ?? "The camera didn't start.",
         };
         var brush = (System.Windows.Media.Brush)FindResource(broken ? "Warn" : "Muted");

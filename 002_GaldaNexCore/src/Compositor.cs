@@ -187,6 +187,78 @@ public sealed class Compositor : IDisposable
 
     public string? BlurProblem => _blur.Problem;
 
+    /// <summary>Width of the white surround of a floating source, in canvas pixels.</summary>
+    private const float Border = 3;
+
+    /// <summary>
+    /// Draws the latest camera, screen and shared-window frames into
+    /// <paramref name="output"/> (1280x720, BGRA) by the settings. A source
+    /// with no frame yet is left out.
+    /// </summary>
+    public void Draw(OverlaySettings settings, FrameBox camera, FrameBox screen,
+        IEnumerable<(SharedWindow Window, FrameBox Frames)> windows, Frame output)
+    {
+        var canvas = _surface.Canvas;
+        canvas.Clear(Ink);
+        bool baseIsCamera = settings.Mode.BaseIsCamera();
+        // The camera is only worth wrapping (and blurring) when it is drawn at all.
+        var cameraFrame = baseIsCamera || settings.ShowsOverlay ? camera.Acquire() : null;
+        var screenFrame = !baseIsCamera || settings.ShowsOverlay ? screen.Acquire() : null;
+        SKImage? cameraImage = null, blurred = null, screenImage = null;
+        try
+        {
+            if (cameraFrame is not null)
+            {
+                cameraImage = Wrap(cameraFrame);
+                blurred = settings.BlurCameraBackground ? _blur.Apply(cameraImage) : cameraImage;
+            }
+            if (screenFrame is not null) screenImage = Wrap(screenFrame);
+
+            var full = SKRect.Create(Canvas);
+            if (baseIsCamera && blurred is not null)
+                DrawFill(canvas, blurred, full, settings.MirrorCamera, Smooth);
+            else if (!baseIsCamera && screenImage is not null)
+                DrawFit(canvas, screenImage, full, settings.MirrorScreen, Downscale);
+
+            var overlay = baseIsCamera ? screenImage : blurred;
+            if (settings.ShowsOverlay && overlay is not null)
+                DrawFloating(canvas, overlay, OverlayLayout.OverlayRect(settings, Canvas),
+                    OverlayLayout.ShapeFor(settings, Canvas).CornerRadius, Border,
+                    baseIsCamera ? settings.MirrorScreen : settings.MirrorCamera,
+                    baseIsCamera ? Downscale : Smooth);
+        }
+        finally
+        {
+            // The blur may hand back the very image it got.
+            if (!ReferenceEquals(blurred, cameraImage)) blurred?.Dispose();
+            cameraImage?.Dispose();
+            screenImage?.Dispose();
+            if (cameraFrame is not null) camera.Release();
+            if (screenFrame is not null) screen.Release();
+        }
+
+        // In list order, so the last drawn is on top.
+        if (settings.ShowsSharedWindows)
+            foreach (var (window, frames) in windows)
+            {
+                var frame = frames.Acquire();
+                if (frame is null) continue;
+                try
+                {
+                    using var image = Wrap(frame);
+                    DrawFloating(canvas, image, OverlayLayout.RectFor(window, Canvas),
+                        OverlayLayout.SharedWindowCornerRadiusFraction * Canvas.Width, Border,
+                        window.Mirrored, Downscale);
+                }
+                finally { frames.Release(); }
+            }
+
+        var info = new SKImageInfo(output.Width, output.Height, SKColorType.Bgra8888, SKAlphaType.Premul);
+        var pinned = GCHandle.Alloc(output.Pixels, GCHandleType.Pinned);
+        try { _surface.ReadPixels(info, pinned.AddrOfPinnedObject(), output.Stride, 0, 0); }
+        finally { pinned.Free(); }
+    }
+
     /// <summary>
     /// A source floating above the canvas: a shadow, a white surround,
     /// and the frame itself rounded.

@@ -15,6 +15,19 @@ public enum LayoutMode
     FullScreen,
 }
 
+/// <summary>The overlay's outline, in the order Next overlay shape steps through.</summary>
+public enum OverlayShape
+{
+    Wide,
+    Square,
+    Circle,
+    /// <summary>A 3:4 portrait rectangle with rounded corners.</summary>
+    RoundedRect,
+}
+
+/// <summary>The overlay's preset widths.</summary>
+public enum OverlaySize { Small, Medium, Large }
+
 /// <summary>
 /// Mode and size helpers, written as extension methods so callers can use them as mode.Label() and
 /// similar.

@@ -3,4 +3,4 @@ namespace MelneVia.Casting;
 /// <summary>
 /// The state of casting.
 /// </summary>
-public enum CastState { Off, Starting, Casting, Failed, Unsupported, NotInstalled }
+public enum CastState { Off, Starting, Casting, Stopping, Restarting, Failed, Unsupported, NotInstalled }
