@@ -169,7 +169,7 @@ public sealed class Compositor : IDisposable
     private static readonly SKSamplingOptions Smooth =
         new(SKFilterMode.Linear, SKMipmapMode.None);
     private static readonly SKSamplingOptions Downscale =
-        new(SKFilterMode.Linear, SKMipmapMode.None);
+        new(SKFilterMode.Linear, SKMipmapMode.Linear);
 
     private readonly SKSurface _surface;
     private readonly BackgroundBlur _blur;
